@@ -1,0 +1,48 @@
+/*
+ * Shapes of the account JSON returned by the sign-in and account endpoints, mapped by explicit
+ * snake_case property names. Plan and Limits start as empty objects, so a response without those
+ * sections still gives non-null values. The view model shows a negative FilesPerConversion as
+ * Unlimited, and FileSize stays an unparsed string.
+ */
+using System.Text.Json.Serialization;
+
+namespace ConverterWin3.Models;
+
+public class AccountInfo
+{
+    [JsonPropertyName("email")]
+    public string? Email { get; set; }
+
+    [JsonPropertyName("plan")]
+    public AccountPlan Plan { get; set; } = new();
+
+    [JsonPropertyName("limits")]
+    public AccountLimits Limits { get; set; } = new();
+}
+
+public class AccountPlan
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("display_name")]
+    public string? DisplayName { get; set; }
+
+    [JsonPropertyName("has_jsx")]
+    public bool HasJsx { get; set; }
+
+    [JsonPropertyName("has_strict")]
+    public bool HasStrict { get; set; }
+
+    [JsonPropertyName("has_deep_scan")]
+    public bool HasDeepScan { get; set; }
+}
+
+public class AccountLimits
+{
+    [JsonPropertyName("files_per_conversion")]
+    public int FilesPerConversion { get; set; }
+
+    [JsonPropertyName("file_size")]
+    public string? FileSize { get; set; }
+}
