@@ -24,6 +24,8 @@ public class AppSettings
     public string? Token { get; set; }
     public string? Email { get; set; }
     public bool SkipAuth { get; set; }
+    // The account service's address; pointed at a stand-in on this machine for tries and tests.
+    public string AccountServiceUrl { get; set; } = "https://api.accounts.example";
 
     [JsonIgnore]
     private static string SettingsPath =>

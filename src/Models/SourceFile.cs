@@ -36,6 +36,12 @@ public partial class SourceFile : ObservableObject
     [ObservableProperty]
     private string? statusIcon;
 
+    [ObservableProperty]
+    private string? outputName;
+
+    [ObservableProperty]
+    private string? outputPath;
+
     /// <summary>
     /// Status changes should go through here: setting Status alone leaves the icon stale and raises
     /// no change for the computed StatusText.

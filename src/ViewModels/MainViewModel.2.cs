@@ -4,8 +4,8 @@
  * Files come in through AddFiles or AddFolder, are kept unique by path string, and are later
  * filtered by their IsSelected flag. ConvertAsync checks the selection against the account's
  * limits, starts a local engine process, zips the selected files, sends the bytes to the engine
- * and extracts the returned archive into OutputDirectory. Options and account details go through
- * AppSettings, which is reloaded before every write so that fields set elsewhere are kept.
+ * and extracts the returned archive into OutputDirectory. Options go through AppSettings, which is
+ * reloaded before the write so that the saved sign-in and other fields set elsewhere are kept.
  */
 using System.Collections.ObjectModel;
 using System.IO;
@@ -21,7 +21,6 @@ namespace ConverterWin3.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private readonly FileDiscoveryService _fileDiscovery = new();
     /// <summary>
     /// Created fresh for each conversion in ConvertAsync, then disposed and set back to null in its
     /// finally block, so it is null between runs.
@@ -32,42 +31,9 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private IConversionEngineService? _engineService;
 
-    /// <summary>
-    /// Both adding commands skip a path that is already present, so each FilePath appears once.
-    /// </summary>
-    [ObservableProperty] private ObservableCollection<FileItem> _files = [];
     [ObservableProperty] private string _statusMessage = "Ready. Add files or folders to begin.";
-    [ObservableProperty] private bool _isConverting;
-    [ObservableProperty] private int _progress;
-    [ObservableProperty] private int _totalFiles;
-    [ObservableProperty] private int _convertedCount;
-    [ObservableProperty] private int _errorCount;
     [ObservableProperty] private string _outputDirectory = string.Empty;
-    [ObservableProperty] private ObservableCollection<string> _logMessages = [];
     [ObservableProperty] private string _currentPage = "FileSelection";
-    /// <summary>
-    /// Setting this copies the value onto every file currently in the list through
-    /// OnSelectAllChanged.
-    /// </summary>
-    [ObservableProperty] private bool _selectAll = true;
-
-    // Settings
-    [ObservableProperty] private string _moduleSystem = "esm";
-    [ObservableProperty] private bool _strictMode = false;
-    [ObservableProperty] private bool _generateTsConfig = true;
-    [ObservableProperty] private bool _inferTypes = true;
-    [ObservableProperty] private bool _handleJsx = true;
-    public string[] ModuleSystemOptions => ["esm", "commonjs"];
-
-    // Account
-    [ObservableProperty] private AccountInfo? _account;
-    [ObservableProperty] private bool _isLoggedIn;
-    [ObservableProperty] private string _accountDisplay = "Not signed in";
-    [ObservableProperty] private string _planDisplay = "Free";
-    /// <summary>
-    /// Same text that SetAccount restores when there is no account.
-    /// </summary>
-    [ObservableProperty] private string _limitsDisplay = "5 files, 1 MB max";
 
     /// <summary>
     /// These computed properties have no backing field, so the toolkit raises no change for them;
@@ -81,55 +47,9 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public int SelectedFileCount => Files.Count(f => f.IsSelected);
 
-    public void SetAccount(AccountInfo? account, string? token)
-    {
-        Account = account;
-        // An account with a null token still fills in the display fields but leaves IsLoggedIn
-        // false.
-        IsLoggedIn = account is not null && token is not null;
-        if (account is not null)
-        {
-            AccountDisplay = account.Email;
-            PlanDisplay = account.Plan;
-            var max = account.MaxFiles == -1 ? "Unlimited" : account.MaxFiles.ToString();
-            // Integer division truncates, so 10,485,760 bytes shows "10 MB" and 1.5 MB shows "1
-            // MB"; anything at or above 200 MB shows "200 MB".
-            var size = account.MaxUploadBytes >= 200 * 1024 * 1024 ? "200 MB" : $"{account.MaxUploadBytes / 1024 / 1024} MB";
-            LimitsDisplay = $"{max} files, {size} max";
-        }
-        else
-        {
-            AccountDisplay = "Not signed in";
-            PlanDisplay = "Free";
-            LimitsDisplay = "5 files, 1 MB max";
-        }
-
-        // Only email and token are overwritten; a null account or token is stored as an empty
-        // string.
-        var settings = AppSettings.Load();
-        settings.Email = account?.Email ?? "";
-        settings.Token = token ?? "";
-        settings.Save();
-    }
-
-    /// <summary>
-    /// Copies the stored output folder and options into the bound properties; account details are
-    /// not restored here.
-    /// </summary>
-    public void LoadSavedSettings()
-    {
-        var s = AppSettings.Load();
-        OutputDirectory = s.OutputDirectory;
-        ModuleSystem = s.ModuleSystem;
-        StrictMode = s.StrictMode;
-        GenerateTsConfig = s.GenerateTsConfig;
-        InferTypes = s.InferTypes;
-        HandleJsx = s.HandleJsx;
-    }
-
     public void SaveSettings()
     {
-        // Loading first keeps the stored email and token that SetAccount wrote.
+        // Loading first keeps the stored email and token that the sign-in wrote.
         var s = AppSettings.Load();
         s.OutputDirectory = OutputDirectory;
         s.ModuleSystem = ModuleSystem;
@@ -141,81 +61,12 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void AddFiles(object? parameter)
-    {
-        // Expects a sequence of paths; any other parameter adds nothing but still refreshes the
-        // status and flags.
-        if (parameter is IEnumerable<string> paths)
-        {
-            foreach (var path in paths)
-            {
-                if (!Files.Any(f => f.FilePath == path))
-                {
-                    // The size is read once here and reused later by the plan checks in
-                    // ConvertAsync.
-                    var info = new FileInfo(path);
-                    // FileName later becomes the archive entry name, so a file added here sits at
-                    // the archive root.
-                    Files.Add(new FileItem
-                    {
-                        FilePath = path,
-                        FileName = info.Name,
-                        FileSize = info.Length
-                    });
-                }
-            }
-        }
-
-        StatusMessage = $"{Files.Count} file(s) selected";
-        OnPropertyChanged(nameof(ShowWelcome));
-        OnPropertyChanged(nameof(ShowFileList));
-        OnPropertyChanged(nameof(SelectedFileCount));
-    }
-
-    [RelayCommand]
-    private void AddFolder(string folderPath)
-    {
-        // Each returned path is added with the same duplicate check that AddFiles uses.
-        var files = _fileDiscovery.DiscoverFiles(folderPath);
-        foreach (var file in files)
-        {
-            if (!Files.Any(f => f.FilePath == file))
-            {
-                var info = new FileInfo(file);
-                Files.Add(new FileItem
-                {
-                    FilePath = file,
-                    FileName = Path.GetRelativePath(folderPath, file),
-                    FileSize = info.Length
-                });
-            }
-        }
-
-        StatusMessage = $"{Files.Count} file(s) selected";
-        OnPropertyChanged(nameof(ShowWelcome));
-        OnPropertyChanged(nameof(ShowFileList));
-        OnPropertyChanged(nameof(SelectedFileCount));
-    }
-
-    [RelayCommand]
     private void ClearFiles()
     {
         Files.Clear();
+        TotalFiles = 0;
+        UpdateSelectAll();
         StatusMessage = "Ready. Add files or folders to begin.";
-        OnPropertyChanged(nameof(ShowWelcome));
-        OnPropertyChanged(nameof(ShowFileList));
-        OnPropertyChanged(nameof(SelectedFileCount));
-    }
-
-    [RelayCommand]
-    private void RemoveSelected()
-    {
-        // ToList takes a snapshot first, because removing from Files while the query enumerates it
-        // would throw.
-        var toRemove = Files.Where(f => f.IsSelected).ToList();
-        foreach (var f in toRemove)
-            Files.Remove(f);
-        StatusMessage = $"{Files.Count} file(s) remaining";
         OnPropertyChanged(nameof(ShowWelcome));
         OnPropertyChanged(nameof(ShowFileList));
         OnPropertyChanged(nameof(SelectedFileCount));
@@ -231,6 +82,10 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowFileList));
     }
 
+    /// <summary>
+    /// Runs only when SelectAll is set through its generated property, and pushes the new value
+    /// to every row.
+    /// </summary>
     partial void OnSelectAllChanged(bool value)
     {
         foreach (var f in Files)
@@ -360,15 +215,14 @@ public partial class MainViewModel : ObservableObject
             // overwriteFiles: true replaces output files of the same names left by an earlier run.
             ZipFile.ExtractToDirectory(resultZipPath, OutputDirectory, overwriteFiles: true);
 
-            // Every selected file is marked Converted once extraction succeeds. With 3 files,
-            // Progress steps through 33, 66 and 100, and the loop never divides when the selection
+            // Every selected file is marked Done once extraction succeeds. With 3 files, Progress
+            // steps through a third, two thirds and 1, and the loop never divides when the selection
             // is empty.
             foreach (var file in selectedFiles)
             {
-                file.Status = "Converted";
-                file.StatusIcon = "✅";
+                file.SetStatus(ConversionStatus.Done);
                 ConvertedCount++;
-                Progress = (int)((double)ConvertedCount / TotalFiles * 100);
+                Progress = (double)ConvertedCount / TotalFiles;
             }
 
             // Cleanup

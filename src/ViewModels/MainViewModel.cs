@@ -25,9 +25,6 @@ namespace ConverterWin3.ViewModels
         private ObservableCollection<SourceFile> _files = new();
 
         [ObservableProperty]
-        private string? _outputDirectory;
-
-        [ObservableProperty]
         private bool _moduleSystem = false;
 
         [ObservableProperty]
@@ -58,13 +55,7 @@ namespace ConverterWin3.ViewModels
         private int _errorCount;
 
         [ObservableProperty]
-        private string? _statusMessage;
-
-        [ObservableProperty]
         private ObservableCollection<string> _logMessages = new();
-
-        [ObservableProperty]
-        private int _currentPage = 0;
 
         [ObservableProperty]
         private bool _selectAll = true;
@@ -84,16 +75,6 @@ namespace ConverterWin3.ViewModels
 
         [ObservableProperty]
         private string? _limitsDisplay = "0 files";
-
-        /// <summary>
-        /// Runs only when SelectAll is set through its generated property, and pushes the new value
-        /// to every row.
-        /// </summary>
-        partial void OnSelectAllChanged(bool value)
-        {
-            foreach (var file in Files)
-                file.IsSelected = value;
-        }
 
         /// <summary>
         /// Called after a row's checkbox binding has already changed IsSelected, so it only needs
@@ -175,6 +156,9 @@ namespace ConverterWin3.ViewModels
                 LogMessages.Add($"Added: {Path.GetFileName(path)}");
                 TotalFiles = Files.Count;
             }
+            OnPropertyChanged(nameof(ShowWelcome));
+            OnPropertyChanged(nameof(ShowFileList));
+            OnPropertyChanged(nameof(SelectedFileCount));
         }
 
         [RelayCommand]
@@ -189,6 +173,9 @@ namespace ConverterWin3.ViewModels
             }
             LogMessages.Add($"Scanned folder: {path} ({scanned.Count} files found)");
             TotalFiles = Files.Count;
+            OnPropertyChanged(nameof(ShowWelcome));
+            OnPropertyChanged(nameof(ShowFileList));
+            OnPropertyChanged(nameof(SelectedFileCount));
         }
 
         [RelayCommand]
@@ -205,6 +192,9 @@ namespace ConverterWin3.ViewModels
             }
             TotalFiles = Files.Count;
             UpdateSelectAll();
+            OnPropertyChanged(nameof(ShowWelcome));
+            OnPropertyChanged(nameof(ShowFileList));
+            OnPropertyChanged(nameof(SelectedFileCount));
         }
 
         /// <summary>
@@ -239,6 +229,10 @@ namespace ConverterWin3.ViewModels
             TotalFiles = 0;
             StatusMessage = "Ready";
             LogMessages.Clear();
+            UpdateSelectAll();
+            OnPropertyChanged(nameof(ShowWelcome));
+            OnPropertyChanged(nameof(ShowFileList));
+            OnPropertyChanged(nameof(SelectedFileCount));
         }
 
         /// <summary>
@@ -318,6 +312,8 @@ namespace ConverterWin3.ViewModels
                     {
                         ConvertedCount++;
                         file.SetStatus(ConversionStatus.Done);
+                        file.OutputPath = result.OutputPath;
+                        file.OutputName = Path.GetFileName(result.OutputPath);
                         LogMessages.Add($"  ✅ {file.FileName} → {result.OutputPath}");
                     }
                     else
@@ -360,24 +356,6 @@ namespace ConverterWin3.ViewModels
             GenerateTsConfig = settings.GenerateTsConfig;
             InferTypes = settings.InferTypes;
             HandleJsx = settings.HandleJsx;
-        }
-
-        /// <summary>
-        /// Writes a new settings object holding the options and the output folder, with a null
-        /// folder stored as an empty string.
-        /// </summary>
-        public void SaveSettings()
-        {
-            var settings = new AppSettings
-            {
-                OutputDirectory = OutputDirectory ?? "",
-                ModuleSystem = ModuleSystem,
-                StrictMode = StrictMode,
-                GenerateTsConfig = GenerateTsConfig,
-                InferTypes = InferTypes,
-                HandleJsx = HandleJsx
-            };
-            settings.Save();
         }
     }
 }
