@@ -47,7 +47,7 @@ namespace ConverterWin3
 
             if (!string.IsNullOrEmpty(settings.Token))
             {
-                var auth = new AuthService();
+                var auth = new AuthService(settings.AccountServiceUrl);
                 var account = await auth.GetAccountAsync(settings.Token);
                 if (account != null)
                 {

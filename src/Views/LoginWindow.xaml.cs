@@ -2,7 +2,7 @@
  * Modal sign-in dialog; the owner reads its Skipped, Account and Token properties after ShowDialog
  * returns. Sign-in runs from the button or from Enter in the password box. It checks for empty
  * fields, calls the account service and saves the email and token for the next start, and setting
- * DialogResult closes the window.
+ * DialogResult closes the window. The Create an account link opens the register page.
  */
 using System;
 using System.Windows;
@@ -44,7 +44,7 @@ public partial class LoginWindow : Window
         var pw = PasswordBox.Password;
         if (string.IsNullOrEmpty(pw)) { StatusText.Text = "Enter your password"; PasswordBox.Focus(); return; }
 
-        var auth = new AuthService();
+        var auth = new AuthService(AppSettings.Load().AccountServiceUrl);
         try
         {
             StatusText.Text = "Signing in...";
@@ -65,6 +65,17 @@ public partial class LoginWindow : Window
         {
             StatusText.Text = ex.Message;
         }
+    }
+
+    private void Register_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        // UseShellExecute lets the shell open the URL in the default browser rather than treating
+        // it as an executable.
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        {
+            FileName = "https://accounts.example/Identity/Account/Register",
+            UseShellExecute = true
+        });
     }
 
     /// <summary>
