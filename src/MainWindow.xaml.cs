@@ -39,6 +39,7 @@ namespace ConverterWin3
         /// This is async void because it is an event handler, so the window is already visible
         /// while the account request is awaited. GetAccountAsync returns null for any non-success
         /// status, and that leads to the sign-in dialog just as a missing token does.
+        /// So does a network error or a time-out.
         /// </summary>
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
@@ -48,11 +49,18 @@ namespace ConverterWin3
             if (!string.IsNullOrEmpty(settings.Token))
             {
                 var auth = new AuthService(settings.AccountServiceUrl);
-                var account = await auth.GetAccountAsync(settings.Token);
-                if (account != null)
+                try
                 {
-                    ViewModel.SetAccount(account, settings.Token);
-                    return;
+                    var account = await auth.GetAccountAsync(settings.Token);
+                    if (account != null)
+                    {
+                        ViewModel.SetAccount(account, settings.Token);
+                        return;
+                    }
+                }
+                catch (Exception)
+                {
+                    // The service can't be reached or didn't answer in time: sign in by hand.
                 }
             }
             ShowLogin();
@@ -63,6 +71,7 @@ namespace ConverterWin3
         /// and 5 files. A real sign-in passes the account and token. Closing the dialog passes an
         /// empty AccountInfo whose Plan is not null, so the status bar shows no account name, the
         /// Free plan label and 0 files.
+        /// An account that is signed in already stays when the dialog is closed.
         /// </summary>
         private void ShowLogin()
         {
@@ -76,7 +85,7 @@ namespace ConverterWin3
                 }
                 ViewModel.SetAccount(login.Account, login.Token);
             }
-            else
+            else if (!ViewModel.IsLoggedIn)
             {
                 ViewModel.SetAccount(new AccountInfo(), null);
             }
