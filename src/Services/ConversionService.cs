@@ -163,7 +163,7 @@ public class ConversionService
 
     /// <summary>
     /// Builds the JSON text by hand. The options switch module, moduleResolution, jsx, strict and
-    /// resolveJsonModule; every other setting is fixed.
+    /// resolveJsonModule and include; every other setting is fixed.
     /// </summary>
     private static string GenerateTsConfig(ConversionOptions options)
     {
@@ -172,8 +172,8 @@ public class ConversionService
         sb.AppendLine("  \"compilerOptions\": {");
         sb.AppendLine("    \"target\": \"ES2022\",");
         sb.AppendLine($"    \"module\": \"{(options.ModuleSystem ? "ESNext" : "None")}\",");
-        sb.AppendLine($"    \"moduleResolution\": \"{(options.ModuleSystem ? "bundler" : "None")}\",");
-        sb.AppendLine($"    \"jsx\": \"{(options.HandleJsx ? "react-jsx" : "None")}\",");
+        sb.AppendLine($"    \"moduleResolution\": \"{(options.ModuleSystem ? "bundler" : "node10")}\",");
+        sb.AppendLine($"    \"jsx\": \"{(options.HandleJsx ? "react-jsx" : "preserve")}\",");
         sb.AppendLine($"    \"strict\": {(options.StrictMode ? "true" : "false")},");
         sb.AppendLine("    \"esModuleInterop\": true,");
         sb.AppendLine("    \"skipLibCheck\": true,");
@@ -181,7 +181,7 @@ public class ConversionService
         sb.AppendLine("    \"isolatedModules\": true,");
         sb.AppendLine("    \"declaration\": false");
         sb.AppendLine("  },");
-        sb.AppendLine("  \"include\": [\"src/**/*\"],");
+        sb.AppendLine($"  \"include\": [\"{(options.ModuleSystem ? "src/" : "")}**/*\"],");
         sb.AppendLine("  \"exclude\": [\"node_modules\"]");
         sb.AppendLine("}");
         return sb.ToString();

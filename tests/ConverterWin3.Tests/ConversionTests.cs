@@ -28,7 +28,12 @@ public class ConversionTests : TestBase
 
         Assert.Equal([.. Header("Strict mode"), "export const a = 1;"], File.ReadAllLines(Path.Combine(output, "app.ts")));
         Assert.True(File.Exists(Path.Combine(output, "View.tsx")));
-        Assert.Contains("\"strict\": true", File.ReadAllText(Path.Combine(output, "tsconfig.json")));
+        var tsconfig = File.ReadAllText(Path.Combine(output, "tsconfig.json"));
+        Assert.Contains("\"strict\": true", tsconfig);
+        // Values tsc accepts with both options off, and the output folder's own files included.
+        Assert.Contains("\"moduleResolution\": \"node10\"", tsconfig);
+        Assert.Contains("\"jsx\": \"preserve\"", tsconfig);
+        Assert.Contains("\"include\": [\"**/*\"]", tsconfig);
         Assert.Equal("View.tsx", vm.Files[1].OutputName);
         Assert.Equal(ConversionStatus.Pending, vm.Files[2].Status);
         Assert.Equal((2, 0, 1.0), (vm.ConvertedCount, vm.ErrorCount, vm.Progress));

@@ -27,8 +27,8 @@ function tsconfig(options) {
   const compilerOptions = {
     target: 'ES2022',
     module: options.moduleSystem ? 'ESNext' : 'None',
-    moduleResolution: options.moduleSystem ? 'bundler' : 'None',
-    jsx: options.handleJsx ? 'react-jsx' : 'None',
+    moduleResolution: options.moduleSystem ? 'bundler' : 'node10',
+    jsx: options.handleJsx ? 'react-jsx' : 'preserve',
     strict: options.strictMode,
     esModuleInterop: true,
     skipLibCheck: true,
@@ -36,7 +36,7 @@ function tsconfig(options) {
     isolatedModules: true,
     declaration: false
   };
-  return JSON.stringify({ compilerOptions, include: ['src/**/*'], exclude: ['node_modules'] }, null, 2) + '\n';
+  return JSON.stringify({ compilerOptions, include: [options.moduleSystem ? 'src/**/*' : '**/*'], exclude: ['node_modules'] }, null, 2) + '\n';
 }
 
 function convert(zipBytes, options) {
