@@ -47,6 +47,9 @@ public class ConversionResult
 
 public class ConversionService
 {
+    // The outputs this converter has written; RunConversions makes one converter a run.
+    private readonly HashSet<string> _written = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>
     /// Exceptions from reading, creating folders or writing are caught and returned as an Error
     /// result that carries the exception message.
@@ -104,6 +107,13 @@ public class ConversionService
 
             Directory.CreateDirectory(finalOutputDir);
             var outputPath = Path.Combine(finalOutputDir, relativeName + outputExt);
+            // Two inputs of one base name, such as app.js and lib/app.mjs, would share an output.
+            if (!_written.Add(outputPath))
+            {
+                result.Error = $"{Path.GetFileName(outputPath)} was already written from another file.";
+                result.Status = ConversionStatus.Error;
+                return result;
+            }
 
             // Actually convert
             var converted = ConvertSource(source, inputPath, options);

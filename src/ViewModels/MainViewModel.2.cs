@@ -141,6 +141,14 @@ public partial class MainViewModel : ObservableObject
             }
         }
 
+        // The archive names each file by its name alone, so two of one name would share an output.
+        var repeated = selectedFiles.GroupBy(f => f.FileName, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
+        if (repeated is not null)
+        {
+            StatusMessage = $"Two selected files are named {repeated.Key}; convert them in separate runs.";
+            return;
+        }
+
         // Counters are reset and the page is switched before the first await, so the view shows
         // the progress page during startup.
         IsConverting = true;

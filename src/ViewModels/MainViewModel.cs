@@ -291,7 +291,18 @@ namespace ConverterWin3.ViewModels
                 ? Path.Combine(Path.GetTempPath(), "converted")
                 : OutputDirectory;
 
-            Directory.CreateDirectory(outputDir);
+            try
+            {
+                Directory.CreateDirectory(outputDir);
+            }
+            catch (Exception ex)
+            {
+                // No file can be written, so the run ends here, as ConvertAsync's failures do.
+                IsConverting = false;
+                StatusMessage = $"Conversion failed: {ex.Message}";
+                LogMessages.Add($"  ❌ {outputDir}: {ex.Message}");
+                return;
+            }
 
             for (int i = 0; i < toConvert.Count; i++)
             {

@@ -46,6 +46,18 @@ public class ConversionTests : TestBase
         Assert.Equal(component, vm.Files[0].OutputPath);
         Assert.Equal(ConversionStatus.Error, vm.Files[2].Status);
         Assert.Equal((2, 1), (vm.ConvertedCount, vm.ErrorCount));
+
+        // A second app.* would overwrite app.ts: it fails and the first output stays.
+        vm.AddFilesCommand.Execute(new[] { WriteFile(dir, "lib/app.js", "other") });
+        await vm.ConvertAllCommand.ExecuteAsync(null);
+        Assert.Equal(ConversionStatus.Error, vm.Files[3].Status);
+        Assert.Equal("export const a = 1;", File.ReadAllLines(component).Last());
+
+        // An output folder that can't be made ends the run with the reason.
+        vm.OutputDirectory = Path.Combine(dir, "app.mjs", "out");
+        await vm.ConvertAllCommand.ExecuteAsync(null);
+        Assert.False(vm.IsConverting);
+        Assert.StartsWith("Conversion failed: ", vm.StatusMessage);
     }
 
     [Fact]
@@ -71,6 +83,12 @@ public class ConversionTests : TestBase
         var saved = AppSettings.Load();
         Assert.Equal(output, saved.OutputDirectory);
         Assert.True(saved.InferTypes && saved.HandleJsx);
+
+        // Two files of one name would share one output: the run is refused and app.ts stays.
+        vm.AddFilesCommand.Execute(new[] { WriteFile(dir, "lib/app.js", "other") });
+        await vm.ConvertCommand.ExecuteAsync(null);
+        Assert.StartsWith("Two selected files are named app.js", vm.StatusMessage);
+        Assert.Equal("const a = 1;", File.ReadAllLines(Path.Combine(output, "app.ts")).Last());
     }
 
     [Fact]

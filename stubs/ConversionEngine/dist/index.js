@@ -46,6 +46,7 @@ function convert(zipBytes, options) {
     if (entry.isDirectory || !EXTENSIONS[ext]) continue;
     const name = path.basename(entry.entryName, path.extname(entry.entryName)) + EXTENSIONS[ext];
     const folder = options.moduleSystem ? 'src/components/' : '';
+    if (output.getEntry(folder + name)) throw new Error(`${folder + name} would be written from two files`);
     output.addFile(folder + name, Buffer.from(header(options) + entry.getData().toString('utf8')));
   }
   if (options.generateTsConfig) output.addFile('tsconfig.json', Buffer.from(tsconfig(options)));
