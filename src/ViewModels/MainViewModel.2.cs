@@ -159,6 +159,9 @@ public partial class MainViewModel : ObservableObject
         LogMessages.Clear();
         CurrentPage = "Progress";
 
+        // Named before the try, so that the finally block deletes them whatever happens.
+        var tempZip = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
+        var resultZipPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
         try
         {
             Log("Starting conversion engine...");
@@ -183,7 +186,6 @@ public partial class MainViewModel : ObservableObject
             Log($"Engine started on port {_processManager.Port}");
 
             // Create zip of selected files
-            var tempZip = Path.GetTempFileName() + ".zip";
             // The archive must be disposed before its bytes are read, because the zip's central
             // directory is written on dispose.
             using (var stream = new FileStream(tempZip, FileMode.Create))
@@ -218,7 +220,6 @@ public partial class MainViewModel : ObservableObject
 
             // Extract results
             Directory.CreateDirectory(OutputDirectory);
-            var resultZipPath = Path.GetTempFileName() + ".zip";
             await File.WriteAllBytesAsync(resultZipPath, resultZip);
             // overwriteFiles: true replaces output files of the same names left by an earlier run.
             ZipFile.ExtractToDirectory(resultZipPath, OutputDirectory, overwriteFiles: true);
@@ -232,10 +233,6 @@ public partial class MainViewModel : ObservableObject
                 ConvertedCount++;
                 Progress = (double)ConvertedCount / TotalFiles;
             }
-
-            // Cleanup
-            File.Delete(tempZip);
-            File.Delete(resultZipPath);
 
             Log($"Successfully converted {ConvertedCount} files to {OutputDirectory}");
             StatusMessage = $"Conversion complete! {ConvertedCount} files converted.";
@@ -258,6 +255,9 @@ public partial class MainViewModel : ObservableObject
             _processManager?.Dispose();
             _processManager = null;
             IsConverting = false;
+            // Cleanup
+            File.Delete(tempZip);
+            File.Delete(resultZipPath);
         }
     }
 
