@@ -65,7 +65,9 @@ public class FileService
         if (!Directory.Exists(path)) return results;
         try
         {
-            foreach (var file in Directory.EnumerateFiles(path, "*.*", SearchOption.AllDirectories))
+            // Folders that can't be read are passed over; the walk goes on with the rest.
+            foreach (var file in Directory.EnumerateFiles(path, "*.*",
+                new EnumerationOptions { RecurseSubdirectories = true, MatchType = MatchType.Win32, AttributesToSkip = 0 }))
             {
                 try
                 {

@@ -128,6 +128,7 @@ namespace ConverterWin3.ViewModels
                         if (!Files.Any(x => x.FilePath == f.FilePath))
                             Files.Add(f);
                     }
+                    TotalFiles = Files.Count;
                     continue;
                 }
 
