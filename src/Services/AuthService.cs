@@ -82,8 +82,7 @@ public class AuthService
         if (!resp.IsSuccessStatusCode) return null;
         var body = await resp.Content.ReadAsStringAsync();
         var session = JsonSerializer.Deserialize<SessionResponse>(body, JsonOptions.SnakeCase);
-        var account = session?.Account;
-        return account;
+        return session?.Account;
     }
 
     public bool IsAuthenticated => !string.IsNullOrEmpty(_token);
