@@ -165,8 +165,7 @@ namespace ConverterWin3.ViewModels
         [RelayCommand]
         public void AddFolder(string path)
         {
-            var fileService = new FileService();
-            var scanned = fileService.ScanDirectory(path);
+            var scanned = new FileService().ScanDirectory(path);
             foreach (var f in scanned)
             {
                 if (!Files.Any(x => x.FilePath == f.FilePath))
