@@ -106,8 +106,8 @@ namespace ConverterWin3.ViewModels
             }
             IsLoggedIn = !string.IsNullOrEmpty(account.Email);
             AccountDisplay = account.Email;
-            PlanDisplay = account?.Plan?.DisplayName ?? account?.Plan?.Name ?? Models.StringConstants.Free;
-            var files = account?.Limits?.FilesPerConversion ?? 0;
+            PlanDisplay = account.Plan.DisplayName ?? account.Plan.Name ?? Models.StringConstants.Free;
+            var files = account.Limits?.FilesPerConversion ?? 0;
             LimitsDisplay = files < 0 ? "Unlimited" : $"{files} files";
         }
 
