@@ -106,7 +106,7 @@ namespace ConverterWin3.ViewModels
             }
             IsLoggedIn = !string.IsNullOrEmpty(account.Email);
             AccountDisplay = account.Email;
-            PlanDisplay = account.Plan.DisplayName ?? account.Plan.Name ?? Models.StringConstants.Free;
+            PlanDisplay = account.Plan.ToString();
             var files = account.Limits?.FilesPerConversion ?? 0;
             LimitsDisplay = files < 0 ? "Unlimited" : $"{files} files";
         }
